@@ -239,8 +239,21 @@ namespace Siemens.Applications.Xslt
 
             if (_validate)
             {
+                // The reader loads the schemas that the output names into document.Schemas; its own
+                // messages are dropped, so document.Validate reports each problem once.
+                var readerSettings = new xml.XmlReaderSettings
+                {
+                    ValidationType = xml.ValidationType.Schema,
+                    ValidationFlags = xmlSchema.XmlSchemaValidationFlags.ProcessSchemaLocation,
+                    XmlResolver = new xml.XmlUrlResolver()
+                };
+                readerSettings.ValidationEventHandler += (sender, e) => { };
+
                 var document = new xml.XmlDocument();
-                document.Load(_outputFile);
+                using (var reader = xml.XmlReader.Create(_outputFile, readerSettings))
+                {
+                    document.Load(reader);
+                }
 
                 if (!string.IsNullOrWhiteSpace(_schemaFile))
                 {
