@@ -13,7 +13,7 @@ namespace Siemens.Applications.Xslt.Tests
     public sealed class ProgramTests : IDisposable
     {
         // The parser keeps the Console.Error it first sees, so one writer takes both streams.
-        private static readonly StringWriter Console = new StringWriter();
+        private static readonly StringWriter CapturedConsole = new StringWriter();
 
         private readonly string _previousDirectory = Environment.CurrentDirectory;
 
@@ -21,8 +21,8 @@ namespace Siemens.Applications.Xslt.Tests
 
         static ProgramTests()
         {
-            System.Console.SetOut(Console);
-            System.Console.SetError(Console);
+            Console.SetOut(CapturedConsole);
+            Console.SetError(CapturedConsole);
         }
 
         public ProgramTests()
@@ -76,11 +76,7 @@ namespace Siemens.Applications.Xslt.Tests
         [InlineData("-p schema:list.xsd tag:bad", 1, "ValidationException: Error: The element 'list' has invalid child element 'bad'")]
         public void ValidateAgainstGivenOrNamedSchema(string options, int expectedExitCode, string expectedText)
         {
-            var (exitCode, text) = Run("-i in.xml -x style.xsl -o out.xml -v " + options);
-
-            Assert.Equal(expectedExitCode, exitCode);
-            Assert.Contains(expectedText, text);
-            Assert.Equal(expectedExitCode == 1, text.Contains("xslt: Error"));
+            AssertOutcome("-i in.xml -x style.xsl -o out.xml -v " + options, expectedExitCode, expectedText);
         }
 
         [Theory]
@@ -94,11 +90,7 @@ namespace Siemens.Applications.Xslt.Tests
         [InlineData("//none", 1, "EvaluationException: XPATH evaluation returned 0 nodes.")]
         public void EvaluateFailsOnEmptyResults(string expression, int expectedExitCode, string expectedText)
         {
-            var (exitCode, text) = Run("-i in.xml -x style.xsl -o out.xml -e " + expression);
-
-            Assert.Equal(expectedExitCode, exitCode);
-            Assert.Contains(expectedText, text);
-            Assert.Equal(expectedExitCode == 1, text.Contains("xslt: Error"));
+            AssertOutcome("-i in.xml -x style.xsl -o out.xml -e " + expression, expectedExitCode, expectedText);
         }
 
         [Theory]
@@ -121,13 +113,26 @@ namespace Siemens.Applications.Xslt.Tests
             Assert.False(File.Exists("out.xml"));
         }
 
+        /// <summary>
+        /// A run that ends in an exception prints "xslt: Error" and gives exit code 1; any other
+        /// gives 0.
+        /// </summary>
+        private static void AssertOutcome(string arguments, int expectedExitCode, string expectedText)
+        {
+            var (exitCode, text) = Run(arguments);
+
+            Assert.Equal(expectedExitCode, exitCode);
+            Assert.Contains(expectedText, text);
+            Assert.Equal(expectedExitCode == 1, text.Contains("xslt: Error"));
+        }
+
         private static (int ExitCode, string Text) Run(string arguments)
         {
-            Console.GetStringBuilder().Clear();
+            CapturedConsole.GetStringBuilder().Clear();
 
             var exitCode = Program.Main(arguments.Split(' '));
 
-            return (exitCode, Console.ToString());
+            return (exitCode, CapturedConsole.ToString());
         }
     }
 }
