@@ -37,9 +37,9 @@ namespace Siemens.Applications.Xslt
 
         /// <summary>
         /// Checks every option before stopping, so the user sees all problems at once; nothing is
-        /// written unless all checks pass.
+        /// written unless all checks pass, and false is returned.
         /// </summary>
-        public static void Main(ProgramOptions options)
+        public static bool Main(ProgramOptions options)
         {
             var error = false;
 
@@ -135,6 +135,8 @@ namespace Siemens.Applications.Xslt
 
                 app.Run();
             }
+
+            return !error;
         }
 
         /// <summary>

@@ -17,11 +17,10 @@ namespace Siemens.Applications.Xslt
         {
             try
             {
-                // Validation errors in App.Main only print messages and return, so they still
-                // yield Success; only exceptions thrown from Run reach the catch and give Error.
-                _ = Parser.Default.ParseArguments<ProgramOptions>(args).WithParsed(App.Main);
-
-                return Success;
+                // Option problems found by the parser or by App.Main only print messages, but still
+                // give Error so callers see the failure; help and version give Success.
+                return Parser.Default.ParseArguments<ProgramOptions>(args)
+                    .MapResult(options => App.Main(options) ? Success : Error, errors => errors.IsHelp() || errors.IsVersion() ? Success : Error);
             }
 #pragma warning disable CA1031 // Do not catch general exception types
             catch (Exception exception)

@@ -103,7 +103,7 @@ namespace Siemens.Applications.Xslt.Tests
         {
             var (exitCode, text) = Run(arguments);
 
-            Assert.Equal(0, exitCode);
+            Assert.Equal(1, exitCode);
             foreach (var message in expectedMessages.Split('|'))
             {
                 Assert.Contains(message, text);
