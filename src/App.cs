@@ -217,12 +217,13 @@ namespace Siemens.Applications.Xslt
                 NewLineHandling = xml.NewLineHandling.Entitize
             };
 
+            // The input is read before the writer empties the output file, which may be the same.
+            var inputDocument = new xmlXpath.XPathDocument(_inputFile);
+
             // The writer must be closed before the validation and XPath steps reload the output
             // file, so this block ends first.
             using (var writer = xml.XmlWriter.Create(_outputFile, writerSettings))
             {
-                var document = new xmlXpath.XPathDocument(_inputFile);
-
                 var argumentList = new xmlXsl.XsltArgumentList();
                 foreach (var (key, value) in _parameters)
                 {
@@ -234,7 +235,7 @@ namespace Siemens.Applications.Xslt
                 var transform = new xmlXsl.XslCompiledTransform();
 
                 transform.Load(_styleSheetFile);
-                transform.Transform(document, argumentList, writer);
+                transform.Transform(inputDocument, argumentList, writer);
             }
 
             Console.WriteLine(@"Transformation completed: ""{0}""", _outputFile);

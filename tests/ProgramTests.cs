@@ -67,6 +67,10 @@ namespace Siemens.Applications.Xslt.Tests
             var output = File.ReadAllText("out.xml");
             Assert.Contains(@"who=""a:b""", output);
             Assert.Contains(Environment.NewLine + "    <row>a</row>", output);
+
+            // An output path equal to the input path is read before it is written.
+            Assert.Equal(0, Run("-i in.xml -x style.xsl -o in.xml").ExitCode);
+            Assert.Contains("<entry>a</entry>", File.ReadAllText("in.xml"));
         }
 
         [Theory]
