@@ -36,8 +36,8 @@ namespace Siemens.Applications.Xslt
         private readonly IList<string> _validationMessages;
 
         /// <summary>
-        /// Checks every option before stopping, so the user sees all problems at once; nothing is
-        /// written unless all checks pass, and false is returned.
+        /// Checks every option before stopping, so the user sees all problems at once; unless all
+        /// checks pass, nothing is written and false is returned.
         /// </summary>
         public static bool Main(ProgramOptions options)
         {
